@@ -14,13 +14,12 @@ typedef int (*run_installer)(const void *path);
 static notify did_not_find_update, update_cancelled, shutdown_request, error, update_dismissed;
 static can_shutdown can_shutdown_callback;
 static run_installer user_run_installer;
-static int automatic_checks;
 
 void win_sparkle_set_app_details(const void *company, const void *app, const void *version) { (void)company; (void)app; (void)version; }
 void win_sparkle_set_app_build_version(const void *version) { (void)version; }
 void win_sparkle_set_appcast_url(const char *url) { (void)url; }
 int win_sparkle_set_eddsa_public_key(const char *key) { return key != NULL && key[0] != '\0'; }
-void win_sparkle_set_automatic_check_for_updates(int enabled) { automatic_checks = enabled; }
+void win_sparkle_set_automatic_check_for_updates(int enabled) { (void)enabled; }
 void win_sparkle_set_did_not_find_update_callback(notify callback) { did_not_find_update = callback; }
 void win_sparkle_set_update_cancelled_callback(notify callback) { update_cancelled = callback; }
 void win_sparkle_set_can_shutdown_callback(can_shutdown callback) { can_shutdown_callback = callback; }
