@@ -136,7 +136,7 @@ sealed class Runner : IDisposable
                 // the last output lines are handled before the exit code is logged.
                 p.BeginOutputReadLine(); p.BeginErrorReadLine(); await p.WaitForExitAsync(); p.WaitForExit(); Logs.Write($"Runner exited: {p.ExitCode}"); p.Dispose(); process = null;
             }
-            catch (Exception ex) { Logs.Write("Runner unavailable: " + ex.Message); }
+            catch (Exception ex) { Logs.Write("Runner unavailable: " + ex.Message); process?.Dispose(); process = null; }
             if (stopping) break;
             // Sequence 0 under the current run number marks the runner as gone for that run.
             StateChanged?.Invoke("runnerUnavailable", thisEpoch << 32);
