@@ -239,8 +239,8 @@ sealed class Companion : Application
         }
         state = next;
         UpdateIcon();
-        if (popup != null) popup.Content = PopupContent();
-        if (settings != null) settings.Content = SettingsContent();
+        if (popup != null) ((ScrollViewer)popup.Content).Content = PopupContent();
+        if (settings != null) ((ScrollViewer)settings.Content).Content = SettingsContent();
     }
 
     /// <summary>
