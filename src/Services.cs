@@ -80,10 +80,10 @@ sealed class Runner : IDisposable
     /// </summary>
     long epoch;
     nint job;
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)] static extern nint CreateJobObject(nint attributes, string? name);
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)] static extern bool SetInformationJobObject(nint job, int infoClass, nint info, uint length);
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)] static extern bool AssignProcessToJobObject(nint job, nint process);
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern bool CloseHandle(nint handle);
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern nint CreateJobObject(nint attributes, string? name);
+    [DllImport("kernel32.dll", SetLastError = true)] static extern bool SetInformationJobObject(nint job, int infoClass, nint info, uint length);
+    [DllImport("kernel32.dll", SetLastError = true)] static extern bool AssignProcessToJobObject(nint job, nint process);
+    [DllImport("kernel32.dll")] static extern bool CloseHandle(nint handle);
     public event Action<string, long>? StateChanged;
     public event Action? WebActivity;
     public Runner()
@@ -241,7 +241,7 @@ sealed class Updater : IDisposable
         {
             try
             {
-                var v = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
+                var v = FileVersionInfo.GetVersionInfo(path);
                 var version = new System.Version(v.FileMajorPart, v.FileMinorPart, v.FileBuildPart, v.FilePrivatePart).ToString();
                 // The downloaded file's own version must beat the running version, so a validly
                 // signed but older installer is still refused.
@@ -265,7 +265,7 @@ sealed class Updater : IDisposable
             if (Convert.FromBase64String(key).Length != 32) throw new InvalidDataException("Missing update verification key.");
             // The library is loaded from the application folder by full path before any of its
             // functions are called.
-            System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, Dll));
+            NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, Dll));
             win_sparkle_set_registry_path("Software\\Prinora Labs\\BraroRia\\WinSparkle");
             win_sparkle_set_app_details("Prinora Labs s.r.l.", "Prinora Camera Helper", Version);
             win_sparkle_set_app_build_version(typeof(Updater).Assembly.GetName().Version!.ToString());
