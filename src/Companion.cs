@@ -350,7 +350,7 @@ sealed class Companion : Application
         panel.Children.Add(Text("Find the camera icon near the clock. It may be inside the hidden-icons arrow; drag it beside the clock to keep it visible."));
         // The legend repeats the Status colours: grey for waiting, green for configured, orange
         // for reconnectRequired, red for failed and runnerUnavailable.
-        foreach (var item in new[]
+        foreach (var (name, color) in new[]
         {
             ("Disconnected", System.Windows.Media.Colors.Gray),
             ("Ready", System.Windows.Media.Color.FromRgb(30, 148, 82)),
@@ -358,8 +358,8 @@ sealed class Companion : Application
             ("Problem", System.Windows.Media.Colors.Firebrick)
         })
         {
-            var label = Text("●  " + item.Item1, 13, true);
-            label.Foreground = new SolidColorBrush(item.Item2);
+            var label = Text("●  " + name, 13, true);
+            label.Foreground = new SolidColorBrush(color);
             panel.Children.Add(label);
         }
         panel.Children.Add(Text("Camera status", 16, true));
